@@ -51,7 +51,7 @@ namespace ZalveRel
             info.Children.Add(addrRow);
 
             var state = Note(running ? $"● Listening on port {port}" : "● Not running");
-            state.Bind(TextBlock.ForegroundProperty, GetResourceObservable(running ? "AccentTextBrush" : "DigitRedBrush"));
+            state.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable(running ? "AccentTextBrush" : "DigitRedBrush"));
             state.Margin = new Thickness(0, 8, 0, 0);
             info.Children.Add(state);
 
@@ -85,13 +85,13 @@ namespace ZalveRel
 
                 var p = new TextBlock { Text = "/" + path, FontFamily = Mono, FontSize = 13,
                     VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 14, 4) };
-                p.Bind(TextBlock.ForegroundProperty, GetResourceObservable("AccentTextBrush"));
+                p.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("AccentTextBrush"));
                 Grid.SetRow(p, grid.RowDefinitions.Count - 1);
                 grid.Children.Add(p);
 
                 var d = new TextBlock { Text = desc, FontSize = 12, TextWrapping = TextWrapping.Wrap,
                     VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 10, 4) };
-                d.Bind(TextBlock.ForegroundProperty, GetResourceObservable("MutedBrush"));
+                d.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("MutedBrush"));
                 Grid.SetRow(d, grid.RowDefinitions.Count - 1);
                 Grid.SetColumn(d, 1);
                 grid.Children.Add(d);
@@ -136,6 +136,7 @@ namespace ZalveRel
             ("message/toggle",          "Message: show, hide, toggle or clear"),
             ("output/toggle",           "Output: on, off or toggle"),
             ("blackout/toggle",         "Blackout: on, off or toggle"),
+            ("overlay/toggle",          "Overlay: on, off or toggle"),
             ("flash",                   "Flash the time twice a second for 5 seconds"),
             ("atzero/overtime",         "At zero: overtime, flash or hold"),
         };
@@ -161,7 +162,7 @@ namespace ZalveRel
         {
             var t = new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 6, 0, 0) };
-            t.Bind(TextBlock.ForegroundProperty, GetResourceObservable("FaintBrush"));
+            t.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("FaintBrush"));
             return t;
         }
 

@@ -12,12 +12,12 @@ namespace ZalveRel
     /// Minimal HTTP/1.1 listener for controlling the screen timer from other devices, so Bitfocus
     /// Companion (via the generic HTTP module) or a self-built remote can drive it.
     /// Binds to all interfaces so remote machines can reach it. The handler answers each command
-    /// with a status code, a body and a content type.
+    /// with a status code, a content type and a body.
     /// </summary>
     public sealed class ApiServer : IDisposable
     {
-        // (path, query) -> (statusCode, body, contentType)
-        public delegate (int Status, string Body, string Type) Handler(string path, Dictionary<string, string> query);
+        // (path, query) -> (statusCode, contentType, body)
+        public delegate (int Status, string Type, string Body) Handler(string path, Dictionary<string, string> query);
 
         private readonly Handler _handler;
         private TcpListener? _listener;
@@ -142,7 +142,7 @@ namespace ZalveRel
                     }
 
                     Dictionary<string, string> query = ParseQuery(qs);
-                    (int status, string body, string type) = _handler(path, query);
+                    (int status, string type, string body) = _handler(path, query);
                     await Write(stream, status, type, body).ConfigureAwait(false);
                 }
                 catch { /* drop broken connections */ }

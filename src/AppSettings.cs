@@ -30,7 +30,7 @@ public sealed class AppSettings
     public int RedSeconds { get; set; } = 30;
     public bool LayoutLocked { get; set; }
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public ZeroBehaviour AtZero { get; set; } = ZeroBehaviour.Negative;
+    public ZeroBehaviour AtZero { get; set; } = ZeroBehaviour.Overtime;
     public bool ShowProgress { get; set; } = true;
     public bool ShowMessageLine { get; set; } = true;
     public string MessageText { get; set; } = "";

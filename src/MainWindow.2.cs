@@ -512,9 +512,9 @@ public partial class MainWindow
             case "toggle": _engine.Toggle(); break;
             case "reset": _engine.Reset(); break;
 
-            case "add": Nudge(ParseSeconds("s", 60)); break;
+            case "add": Nudge(Seconds("s", 60, q)); break;
             case "remove":
-            case "subtract": Nudge(-ParseSeconds("s", 60)); break;
+            case "subtract": Nudge(-Seconds("s", 60, q)); break;
 
             case "set":
             {
@@ -614,7 +614,7 @@ public partial class MainWindow
                 return (400, "application/json", Err("Use /blackout/on, /blackout/off or /blackout/toggle"));
             case "atzero":
             {
-                ZeroBehaviour? behaviour = arg switch { "overtime" => ZeroBehaviour.Overtime, "flash" => ZeroBehaviour.Flash, "hold" => ZeroBehaviour.Hold, _ => null };
+                ZeroBehaviour? behaviour = arg switch { "overtime" => ZeroBehaviour.Overtime, "flash" => ZeroBehaviour.HoldFlash, "hold" => ZeroBehaviour.Hold, _ => null };
                 if (behaviour is null) return (400, "application/json", Err("Use /atzero/overtime, /atzero/flash or /atzero/hold"));
                 _engine.AtZero = _settings.AtZero = behaviour.Value;
                 break;

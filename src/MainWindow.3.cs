@@ -155,7 +155,7 @@ public partial class MainWindow : Window
 
     // ── bento grid ──────────────────────────────────────────────────────
 
-    private static readonly Dictionary<string, (double, double)> TileWeights = new()
+    private static readonly Dictionary<string, (double Width, double Weight)> TileWeights = new()
     {
         ["SetTime"] = (1.15, 1.0),
         ["Remaining"] = (1.15, 1.0),
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
 
     // ── pure helpers, kept static so they're obviously side-effect free ──
 
-    internal static string JsonMessage(string msg)
+    internal static string Err(string msg)
         => System.Text.Json.JsonSerializer.Serialize(new { message = msg });
 
     /// <summary>

@@ -294,8 +294,8 @@ public partial class MainWindow
         {
             BigTrack.Opacity = 1;
             BigFill.Width = Math.Max(0, BigTrack.Bounds.Width * pct);
-            // For the colon colour the bar uses teal rather than the digit brush.
-            BigFill.Background = frame.Colour == DigitColour.Colon ? OutputView.Teal : digitBrush;
+            // A teal frame colour tints only the bar; the digits keep the plain text brush.
+            BigFill.Background = frame.Colour == TimerColour.Teal ? OutputView.Teal : digitBrush;
         }
         else
         {

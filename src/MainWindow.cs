@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     private Border? _dragTile;
     private Point _dragStart;
     private bool _dragging;
-    private (Border refTile, DropZone zone) _dropTarget;
+    private (Border? target, DropZone zone) _dropTarget;
     private readonly List<Button> _presetButtons = new();
     private readonly Dictionary<string, Border> _tiles = new();
     private List<List<string>> _layout = new();
@@ -73,14 +73,14 @@ public partial class MainWindow : Window
         if (TimerEngine.TryParseTimeOfDay(_settings.CountToTime, out var t)) _engine.LoadTarget(t);
         // A negative saved duration is clamped to zero.
         _engine.LoadDuration(TimeSpan.FromSeconds(Math.Max(0, _settings.DurationSeconds)));
-        _engine.Changed += OnEngineChanged;
+        _engine.Changed += OnEngineStateChanged;
 
         MessageInput.Text = _settings.MessageText;
         MessageInput.TextChanged += (_, _) =>
         {
             _settings.MessageText = MessageInput.Text ?? "";
             _settings.Save();
-            _output?.Redraw();                  // the message shows on the screen — keep it live
+            RenderFrame();                      // the message shows on the screen — keep it live
         };
 
         MessageInput.KeyDown += MessageInput_KeyDown;
@@ -111,21 +111,14 @@ public partial class MainWindow : Window
         // them.
         AddHandler(PointerPressedEvent, OnWindowPointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel,
             handledEventsToo: true);
-        Opened += (_, _) =>
-        {
-            _settings.ApplyWindow(this);
-            // The API server starts only after the window has opened, once the saved window
-            // placement has been applied.
-            if (_settings.ApiEnabled) _api.Start();
-            StartUpdateChecks();
-        };
-        // Position is stored only while the window is visible, so moves made while it is hidden or
-        // not yet shown are not saved.
-        PositionChanged += (_, _) => { if (IsVisible) _settings.RememberWindow(this); SchedulePanelMoved(); };
-        Closing += OnWindowClosing;
-        // The API server is stopped and the single-instance hold is released only once the window
-        // has actually closed.
-        Closed += (_, _) => { _api.Stop(); AppInstance.Release(); };
+        // The API server starts only after the window has opened, once the saved window placement
+        // has been applied.
+        Opened += OnOpened;
+        // The position itself is stored by SaveAll at closing.
+        PositionChanged += OnWindowMoved;
+        Closing += OnClosing;
+        // The API server is stopped only once the window has actually closed.
+        Closed += OnClosed;
         UpdateMessageButton();
         UpdateLockUi();
         UpdateControls();

@@ -28,7 +28,8 @@ namespace ZalveRel
     {
         Normal,
         Amber,
-        Red
+        Red,
+        Teal
     }
 
     public enum TimerMode

@@ -11,7 +11,7 @@ using Avalonia.Threading;
 namespace ZalveRel;
 
 /// <summary>The single fullscreen/chromeless window displaying the countdown on one chosen screen.</summary>
-public class OutputWindow : Window
+public partial class OutputWindow : Window
 {
     // A color of alpha 1: the hit surface must be "non-transparent" to window hit-testing,
     // or clicks fall through the transparent overlay to the windows beneath (and mousedown
@@ -22,12 +22,6 @@ public class OutputWindow : Window
     /// whenever the text changes and force the surface to repaint with it.
     /// </summary>
     private static readonly IBrush HitSurfaceAlt = new ImmutableSolidColorBrush(Color.FromArgb(2, 0, 0, 0));
-
-    internal Panel Surface;
-    internal Border OverlayFrame;
-    internal Border TitleBar;
-    internal OutputView View;
-    internal Border ResizeGrip;
 
     private DisplayInfo _display = null!;
     private OutputMode _mode;
@@ -398,21 +392,5 @@ public class OutputWindow : Window
             _lastText = f.Text;
             Surface.Background = ReferenceEquals(Surface.Background, HitSurface) ? HitSurfaceAlt : HitSurface;
         }
-    }
-
-    [MemberNotNull(nameof(Surface), nameof(OverlayFrame), nameof(TitleBar), nameof(View), nameof(ResizeGrip))]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        Surface = nameScope?.Find<Panel>("Surface")!;
-        OverlayFrame = nameScope?.Find<Border>("OverlayFrame")!;
-        TitleBar = nameScope?.Find<Border>("TitleBar")!;
-        View = nameScope?.Find<OutputView>("View")!;
-        ResizeGrip = nameScope?.Find<Border>("ResizeGrip")!;
     }
 }
