@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace ZalveRel.Tests;
@@ -31,7 +32,7 @@ public class LayoutTests
     }
 
     [AvaloniaFact]
-    public void A_tile_dragged_onto_another_swaps_with_it_and_stays_after_a_restart_until_locked()
+    public void A_tile_dragged_onto_another_swaps_with_it_and_stays_after_a_restart_until_locked_or_reset()
     {
         using (var p = TestPanel.Open())
         {
@@ -45,6 +46,13 @@ public class LayoutTests
             Assert.Equal("Layout locked", p.Window.LockButton.Content);
             Drag(p.Window, p.Window.TileClock, p.Window.TileMode);
             Assert.Equal(["Clock", "Remaining", "Mode", "SetTime"], Board(p.Window)[0]);
+
+            TestPanel.Click(p.Window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Settings"));
+            Dispatcher.UIThread.RunJobs();
+            var settings = p.Window.OwnedWindows.OfType<SettingsWindow>().Single();
+            TestPanel.Click(settings.ResetLayoutButton);
+            TestPanel.Click(settings.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Save"));
+            Assert.Equal(["SetTime", "Remaining", "Mode", "Clock"], Board(p.Window)[0]);
         }
     }
 
