@@ -169,7 +169,7 @@ public class PanelTests
         Assert.Equal("Save current duration (02:00) to F9", save.Header);
         save.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
         var status = await p.Api("/status");
-        Assert.Equal(["05:00", "02:00"], new[] { status.GetProperty("presets")[0].GetString(), status.GetProperty("presets")[8].GetString() });
+        Assert.Equal(["05:00", "02:00"], new[] { status.GetProperty("presets")[0].GetString()!, status.GetProperty("presets")[8].GetString()! });
     }
 
     [AvaloniaFact]

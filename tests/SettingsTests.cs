@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
@@ -101,7 +102,7 @@ public class SettingsTests
         TestPanel.Click(status);
         Assert.Equal("Copied", status.Content);
         string url = (string)ToolTip.GetTip(status)!;
-        Assert.Equal(url, await info.Clipboard!.GetTextAsync());
+        Assert.Equal(url, await info.Clipboard!.TryGetTextAsync());
         Assert.Matches($@"^http://[\w.]+:{p.Port}/status$", url);
         info.Close();
         dlg.Close();
