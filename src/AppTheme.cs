@@ -15,8 +15,7 @@ public static class AppTheme
 
     public static void Apply(ThemeMode mode)
     {
-        if (Application.Current is not { } app) return;
-        app.RequestedThemeVariant = mode switch
+        Application.Current!.RequestedThemeVariant = mode switch
         {
             ThemeMode.Light => ThemeVariant.Light,
             ThemeMode.System => ThemeVariant.Default,
@@ -24,13 +23,13 @@ public static class AppTheme
         };
     }
 
-    public static bool IsLight => Application.Current?.ActualThemeVariant == ThemeVariant.Light;
+    public static bool IsLight => Application.Current!.ActualThemeVariant == ThemeVariant.Light;
 
     /// <summary>The brush under <paramref name="key"/> for the theme shown now: from App.axaml's
     /// theme dictionaries, else its plain resources.</summary>
     public static IBrush Res(string key)
     {
         var app = Application.Current!;
-        return app.FindResource(app.ActualThemeVariant, key) as IBrush ?? Brushes.Transparent;
+        return (IBrush)app.FindResource(app.ActualThemeVariant, key)!;
     }
 }

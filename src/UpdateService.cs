@@ -18,8 +18,7 @@ public static class UpdateService
     private static readonly HttpClient _http = new();
     private static readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
 
-    public static Version CurrentVersion { get; } =
-        typeof(UpdateService).Assembly.GetName().Version ?? new Version(0, 0, 0, 0);
+    public static Version CurrentVersion { get; } = typeof(UpdateService).Assembly.GetName().Version!;
 
     public static async Task<UpdateInfo?> CheckAsync()
     {

@@ -52,7 +52,7 @@ internal sealed class TestPanel : IDisposable
     }
 
     /// <summary>Opens a panel again on the settings the last one left.</summary>
-    public static TestPanel Reopen(Action<MainWindow>? beforeShow = null) => new(AppSettings.Load().ApiPort, beforeShow);
+    public static TestPanel Reopen() => new(AppSettings.Load().ApiPort, null);
 
     /// <summary>The output window the panel drives, once it has made one.</summary>
     public OutputWindow? Output =>
