@@ -86,7 +86,8 @@ public partial class MainWindow : Window
         MessageInput.KeyDown += MessageInput_KeyDown;
         foreach (var tb in new[] { HoursBox, MinutesBox, SecondsBox })
         {
-            tb.KeyDown += SetBox_KeyDown;
+            // Tunnel, so Up/Down spin before the box uses the first press to collapse its selection.
+            tb.AddHandler(KeyDownEvent, SetBox_KeyDown, RoutingStrategies.Tunnel);
             tb.GotFocus += (_, _) =>
             {
                 // Select on focus arrival, not on click — so a click still positions

@@ -50,7 +50,8 @@ public class PanelTests
         // Spin buttons, the mouse wheel and Up/Down in a box load a stopped countdown at once.
         TestPanel.Click(Spin(w, "m+1"));
         w.MouseWheel(Middle(w.SecondsBox, w), new Vector(0, 1));
-        w.HoursBox.Focus();
+        TestPanel.Click(w.HoursBox);
+        await TestPanel.Tick();                // the box selects its text once it has focus
         p.Key(Key.Up);
         Assert.Equal(("01", "06", "01"), (w.HoursBox.Text, w.MinutesBox.Text, w.SecondsBox.Text));
         Assert.Equal("1:06:01", (await p.Api("/status")).GetProperty("duration").GetString());
