@@ -337,8 +337,7 @@ public partial class MainWindow
         // The old version's file may still be locked just after a restart, so cleanup runs now and
         // again 30 seconds later.
         UpdateService.CleanUpOldVersion();
-        Action tidy = UpdateService.CleanUpOldVersion;
-        DispatcherTimer.RunOnce(tidy, TimeSpan.FromSeconds(30));
+        DispatcherTimer.RunOnce(UpdateService.CleanUpOldVersion, TimeSpan.FromSeconds(30));
 
         // The timer is always started, but each tick checks AutoCheckUpdates. Turning the setting
         // on or off in Settings therefore takes effect without restarting the timer.
@@ -584,8 +583,7 @@ public partial class MainWindow
                     // The text is cut to 80 characters. A message is shown unless show=0. Blank
                     // text never shows, because SetMessageShown requires non-whitespace text.
                     MessageInput.Text = text.Length > 80 ? text[..80] : text;
-                    bool shownParam = !q.TryGetValue("show", out var sh) || sh != "0";
-                    SetMessageShown(shownParam);
+                    SetMessageShown(!q.TryGetValue("show", out var sh) || sh != "0");
                     break;
                 }
                 return (400, "application/json", Err("Use /message?text=…, /message/show, /message/hide, /message/toggle or /message/clear"));

@@ -102,7 +102,7 @@ public partial class MainWindow
         {
             // The Tag must map back to this exact Border in _tiles, so an inner Border that
             // happens to carry a string Tag is not taken for a tile.
-            if (v is Border b && b.Tag is string id && _tiles.TryGetValue(id, out Border? t) && t == b) return (Border)v;
+            if (v is Border b && b.Tag is string id && _tiles.TryGetValue(id, out Border? t) && t == b) return b;
             v = v.GetVisualParent();
         }
         return null;

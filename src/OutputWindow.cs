@@ -31,7 +31,7 @@ public partial class OutputWindow : Window
     /// <summary>
     /// True for overlay as well as windowed, unlike IsWindowed.
     /// </summary>
-    private bool _windowed => _mode != OutputMode.Fullscreen;
+    private bool IsWindowedOrOverlay => _mode != OutputMode.Fullscreen;
     public event Action<KeyEventArgs>? ShortcutKey;
 
     public OutputWindow() : this(false)
@@ -49,7 +49,7 @@ public partial class OutputWindow : Window
         TitleBar.PointerPressed += (_, e) =>
         {
             // In fullscreen the title bar is hidden and presses on it do nothing.
-            if (!_windowed) return;
+            if (!IsWindowedOrOverlay) return;
             if (e.ClickCount == 2)
                 WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
             else if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
@@ -362,7 +362,7 @@ public partial class OutputWindow : Window
     {
         // Only user-placed, visible, non-maximized windowed or overlay bounds are saved. A zero or
         // negative width means no layout yet.
-        if (!_trackBounds || !_windowed || !IsVisible || WindowState != WindowState.Normal || Width <= 0) return;
+        if (!_trackBounds || !IsWindowedOrOverlay || !IsVisible || WindowState != WindowState.Normal || Width <= 0) return;
         WindowedBounds = new Rect(Position.X, Position.Y, Bounds.Width, Bounds.Height);
     }
 
